@@ -88,7 +88,7 @@ internal static class Loot
     }
 
     /// <summary>Picks a mass, durability and crunch from the game's own presets, by the name the preset carries.</summary>
-    internal static void Feel(GameObject go, string mass, string durability, string sound)
+    internal static void Feel(GameObject go, string mass, string durability = null, string sound = null)
     {
         ValuableObject v = go.GetComponent<ValuableObject>();
         if (!v) return;
