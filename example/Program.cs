@@ -57,9 +57,11 @@ public static class Host
             case "level":
                 RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Normal);
                 Game.Step();
+                Game.Step();
                 return null;
             case "shop":
                 RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Shop);
+                Game.Step();
                 Game.Step();
                 return null;
             case "seed":
