@@ -189,7 +189,7 @@ internal class LuminousBracelet : MonoBehaviour
         // item from hiding when worn.
         Transform model = transform.Find("Luminous Bracelet Model");
         renderers = model ? model.GetComponentsInChildren<Renderer>(true) : Array.Empty<Renderer>();
-        glow = GetComponentInChildren<Light>(true);
+        glow = transform.Find("Glow")?.GetComponent<Light>();
         stone = model ? model.Find("Stone") : null;
     }
 
