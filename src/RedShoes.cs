@@ -275,6 +275,7 @@ internal class RedShoes : MonoBehaviour
             if (wearer.deadSet || wearer.isDisabled || !wearer.gameObject.activeInHierarchy)
             {
                 TakeOff();
+                return;
             }
         }
 
