@@ -1,7 +1,7 @@
 // Stand-in for Unity's physics (UnityEngine): plain answers against the enabled box colliders
 // (Raycast, RaycastAll, OverlapSphere), and a fixed step that moves non-kinematic rigidbodies by
 // their forces, velocity and gravity. Bodies don't collide with each other; a falling body comes
-// to rest on the first static collider below it.
+// to rest on the first static collider below it, or back on top of one it has sunk a little into.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -116,7 +116,7 @@ namespace UnityEngine
             angularVelocity += spin * dt;
             spin = Vector3.zero;
             Vector3 from = position, move = linearVelocity * dt;
-            if (move.y < 0f && Physics.Ground(this, from + Vector3.up * 0.01f, -move.y + 0.01f, out float floor))
+            if (move.y < 0f && Physics.Ground(this, from + Vector3.up * 0.5f, -move.y + 0.5f, out float floor))
             {
                 move.y = floor - from.y;
                 linearVelocity = Vector3.zero;

@@ -1,9 +1,6 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using LobCorpItems.Example;
 using UnityEngine;
 using Xunit;
 
@@ -11,19 +8,6 @@ namespace LobCorpItems.Tests;
 
 public class HostTests
 {
-    // The host as a user starts it, in its own working folder, with a script on standard input.
-    static string Start(string folder, string script)
-    {
-        var run = new ProcessStartInfo("dotnet", $"\"{typeof(Host).Assembly.Location}\"")
-        { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
-        using Process host = Process.Start(run);
-        host.StandardInput.Write(script);
-        host.StandardInput.Close();
-        string output = host.StandardOutput.ReadToEnd();
-        host.WaitForExit();
-        return output;
-    }
-
     static string Set(string config, string section, string key, string value)
         => Regex.Replace(config, $@"(\[{Regex.Escape(section)}\][^\[]*?\n{key} = )[^\n]*", "${1}" + value);
 
@@ -31,14 +15,14 @@ public class HostTests
     public void EditedSettingsAreReadAtTheNextStart()
     {
         string folder = Directory.CreateTempSubdirectory("lobcorp-settings").FullName;
-        string first = Start(folder, "level\nstatus\n");
+        string first = World.Host("level\nstatus\n", folder);
         Assert.Contains("Registered Valuable Theresia (level loot).", first);
         Assert.Contains("  Valuable Theresia at", first);
 
         string path = Path.Combine(folder, "BepInEx", "config", "galletia.lobcorpitems.cfg");
         string config = Set(File.ReadAllText(path), "Theresia", "SpawnsInLevels", "false");
         File.WriteAllText(path, Set(config, "Theresia", "Volume", "5"));
-        string second = Start(folder, "level\nstatus\n");
+        string second = World.Host("level\nstatus\n", folder);
 
         Assert.Contains("Registered Valuable Theresia (spawned only).", second);
         Assert.DoesNotContain("  Valuable Theresia at", second);
@@ -61,7 +45,7 @@ public class HostTests
 
     static void Chance(float chance) => Plugin.DtmChance.Value = chance;
 
-    static DontTouchMe[] Boxes() => UnityEngine.Object.FindObjectsByType<DontTouchMe>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+    static DontTouchMe[] Boxes() => World.All<DontTouchMe>();
 
     [Fact]
     public void DontTouchMeTurnsUpAtAFreeSpotElseByAWalkwayElseNot()
@@ -71,14 +55,13 @@ public class HostTests
         {
             Chance(1f);
             Assert.Contains("Don't Touch Me turned up.", World.Fresh());
-            Vector3 at = Boxes().Single().transform.position - Vector3.up * 0.05f;
-            ValuableVolume spot = UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-                .Single(v => Vector3.Distance(v.transform.position, at) < 0.01f);
+            Vector3 at = Boxes().Single().transform.position;
+            ValuableVolume spot = World.All<ValuableVolume>().Single(v => new Vector2(v.transform.position.x - at.x, v.transform.position.z - at.z).sqrMagnitude < 1e-4f);
             Assert.InRange(spot.VolumeType, ValuableVolume.Type.Small, ValuableVolume.Type.Big);
 
             // Every spot taken: it goes by a walkway, never in the start room or the truck.
             GameObject filler = Resources.Load<GameObject>("Valuables/02 Small/Valuable Museum Car");
-            foreach (ValuableVolume v in UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            foreach (ValuableVolume v in World.All<ValuableVolume>())
                 UnityEngine.Object.Instantiate(filler, v.transform.position, Quaternion.identity);
             World.Play("wait 0.1");
             int before = Boxes().Length;

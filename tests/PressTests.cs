@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using LobCorpItems.Example;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -16,47 +13,17 @@ namespace LobCorpItems.Tests;
 // none can draw Crash (which closes the game: it is tested in its own host process).
 public class PressTests
 {
-    // A new level with the player whole and rested, once any message left on screen has gone.
-    static string Fresh(params string[] commands)
-    {
-        World.Fresh("wait 5");
-        World.Me.playerHealth.Heal(World.Me.playerHealth.maxHealth, false);
-        PlayerController.instance.EnergyCurrent = PlayerController.instance.EnergyStart;
-        return World.Play(commands);
-    }
-
     // A new grab of the box (its press), let go, and the 1.5 s waited out.
     static string Press(int seed) => World.Play($"seed {seed}", "grab DontTouchMe", "drop", "wait 1.6");
 
     static int Booms(string printed) => Regex.Matches(printed, "Explosion at").Count;
 
-    static RawImage[] Cracks() => Object.FindObjectsByType<RawImage>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-        .Where(r => r.name == "dtm_crack").ToArray();
-
-    static T[] All<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-
-    // The one by the player, not the level's own.
-    static T Near<T>() where T : Component => All<T>().OrderBy(c => Vector3.Distance(c.transform.position, World.Me.transform.position)).First();
-
-    // Another player, gone again when the test ends.
-    static PlayerAvatar Join(string name, float x, float z)
-    {
-        World.Play($"player {name} {x} {z}");
-        return GameDirector.instance.PlayerList.Last();
-    }
-
-    static void Leave(PlayerAvatar p)
-    {
-        GameDirector.instance.PlayerList.Remove(p);
-        Object.Destroy(p.playerDeathHead.gameObject);
-        Object.Destroy(p.gameObject);
-        World.Play("wait 0.1");
-    }
+    static RawImage[] Cracks() => World.All<RawImage>().Where(r => r.name == "dtm_crack").ToArray();
 
     [Fact]
     public void DontTouchMePressesCrackThenExplodeThenBlast()
     {
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         string first = Press(1);
         Assert.Contains("Don't Touch Me pressed (1): Crack.", first);
         Assert.Contains("Info: Oh no, don't do that.", first);
@@ -79,15 +46,9 @@ public class PressTests
     public void AFourthPressMayCrashTheGameAndTheHostStops()
     {
         // Application.Quit ends the world it is called in, so this plays in a host of its own.
-        var run = new ProcessStartInfo("dotnet", $"\"{typeof(Host).Assembly.Location}\"")
-        { WorkingDirectory = Directory.CreateTempSubdirectory("lobcorp-crash").FullName, RedirectStandardInput = true, RedirectStandardOutput = true };
-        using Process host = Process.Start(run);
-        host.StandardInput.Write(string.Join("\n", "level", "upgrade Health 20", "spawn DontTouchMe",
+        string printed = World.Host(string.Join("\n", "level", "upgrade Health 20", "spawn DontTouchMe",
             "seed 1", "grab DontTouchMe", "drop", "wait 1.6", "seed 1", "grab DontTouchMe", "drop", "wait 1.6",
             "seed 1", "grab DontTouchMe", "drop", "wait 1.6", "seed 5", "grab DontTouchMe", "wait 10", "status\n"));
-        host.StandardInput.Close();
-        string printed = host.StandardOutput.ReadToEnd();
-        host.WaitForExit();
 
         Assert.Contains("Don't Touch Me pressed (4): Crash.", printed);
         Assert.Contains("Don't Touch Me: the host's game closes.\nThe game closes.", printed);
@@ -97,7 +58,7 @@ public class PressTests
     [Fact]
     public void APressIsANewGrabAtMostEveryOneAndAHalfSeconds()
     {
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         Assert.Contains("pressed (1)", World.Play("seed 1", "grab DontTouchMe"));
         Assert.DoesNotContain("pressed", World.Play("drop", "wait 1.3", "grab DontTouchMe", "wait 3"));
         Assert.Contains("pressed (2)", World.Play("drop", "wait 0.1", "seed 1", "grab DontTouchMe"));
@@ -107,21 +68,21 @@ public class PressTests
     public void PressesCountInTheirLevelAndNoOutcomeComesTwiceRunning()
     {
         // Seed 5 draws the first of those allowed: Crack again, were it not just drawn.
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         Press(1);
         string second = Press(5);
         Assert.Contains("Don't Touch Me pressed (2): Die.", second);
         Assert.Contains("Info: We told you not to touch it.", second);
         Assert.True(World.Me.deadSet);
 
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         Assert.Contains("Don't Touch Me pressed (1): Crack.", Press(1));
     }
 
     [Fact]
     public void CracksAddUpInALevelAndGoWithIt()
     {
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         Press(1);
         Press(1);
         Assert.Contains("pressed (3): Crack.", Press(5));
@@ -134,10 +95,9 @@ public class PressTests
     [Fact]
     public void ExplosionsSpareTheFarAndBlastsPassOverTheDeadAndTheInactive()
     {
-        PlayerAvatar bob = Join("Bob", 10f, 0f);
-        try
+        World.With("Bob", 10f, 0f, bob =>
         {
-            Fresh("spawn DontTouchMe");
+            World.Fresh("spawn DontTouchMe");
             Press(1);
             Press(1);
             Assert.Equal(25, World.Me.playerHealth.health);
@@ -151,15 +111,14 @@ public class PressTests
             Assert.DoesNotContain($"Explosion at {bob.transform.position + Vector3.up * 0.6f}.", blast);
             Assert.DoesNotContain($"Explosion at {gone.transform.position + Vector3.up * 0.5f}.", blast);
             Assert.Equal(1 + 2 + 14, Booms(blast));
-        }
-        finally { Leave(bob); }
+        });
     }
 
     [Fact]
     public void ArmsComeOffDressedAsThePlayersAndANewLevelGivesThemBack()
     {
         // A player a fifth bigger than the model.
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         World.Me.playerAvatarVisuals.transform.localScale = Vector3.one * 1.2f;
         string told;
         try { told = World.Play("seed 8", "grab DontTouchMe", "wait 0.5"); }
@@ -168,7 +127,7 @@ public class PressTests
         Assert.Contains("Info: Your arms come off.", told);
 
         MeshRenderer own = World.Me.playerAvatarVisuals.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name.StartsWith("mesh_arm"));
-        SeveredArm[] arms = All<SeveredArm>();
+        SeveredArm[] arms = World.All<SeveredArm>();
         Assert.Equal(2, arms.Length);
         foreach (SeveredArm arm in arms)
         {
@@ -187,7 +146,7 @@ public class PressTests
         Assert.True(World.Me.flashlightController.hideFlashlight);
         Assert.Contains("Aim: Examine.", World.Play("aim"));
 
-        Fresh("spawn DontTouchMe");
+        World.Fresh("spawn DontTouchMe");
         Assert.Contains("arms shown", World.Play("status"));
         Assert.False(World.Me.flashlightController.hideFlashlight);
         Assert.Contains("Aim: Grabbable.", World.Play("aim"));
@@ -197,7 +156,7 @@ public class PressTests
     [Fact]
     public void TheDeadGetTheirFlashlightAtOnceAndTheirArmsWhenRevived()
     {
-        Fresh("spawn DontTouchMe", "seed 8", "grab DontTouchMe", "hurt 100", "wait 0.1");
+        World.Fresh("spawn DontTouchMe", "seed 8", "grab DontTouchMe", "hurt 100", "wait 0.1");
         Assert.True(World.Me.deadSet);
         Assert.False(World.Me.flashlightController.hideFlashlight);
         Assert.Contains("arms hidden", World.Play("status"));
@@ -208,7 +167,7 @@ public class PressTests
     [Fact]
     public void LettingGoOfTheFleshIdolAt20SecondsKills()
     {
-        string told = Fresh("spawn FleshIdol", "grab FleshIdol", "hold 20", "wait 0.1");
+        string told = World.Fresh("spawn FleshIdol", "grab FleshIdol", "hold 20", "wait 0.1");
         Assert.Contains("Info: And the prayer shall end with the despair of its worshipper.", told);
         Assert.True(World.Me.deadSet);
     }
@@ -216,7 +175,7 @@ public class PressTests
     [Fact]
     public void PrayingKneelsStillLooksDownAndCostsHealthAndPast20SecondsIsSafe()
     {
-        Fresh("spawn FleshIdol", "grab FleshIdol");
+        World.Fresh("spawn FleshIdol", "grab FleshIdol");
         Assert.Contains("Can't move: the player can't move.", World.Play("hold 20.1", "move 1 0"));
         Assert.True(PlayerController.instance.Crouching);
         Assert.True(CameraUtils.Instance.MainCamera.transform.forward.y < -0.5f);
@@ -230,7 +189,7 @@ public class PressTests
     [Fact]
     public void AWholePrayerSendsTheEnemiesTwiceAndKills()
     {
-        string told = Fresh("spawn FleshIdol", "grab FleshIdol", "hold 90.1");
+        string told = World.Fresh("spawn FleshIdol", "grab FleshIdol", "hold 90.1");
         Assert.Single(Regex.Matches(told, "Enemies are sent to"));
         Assert.Contains("Info: And the prayer shall end with the despair of its worshipper.", told);
         Assert.True(World.Me.deadSet);
@@ -241,11 +200,10 @@ public class PressTests
     [Fact]
     public void AnothersPrayerHealsAfter20SecondsAndKeepsEnergyFullAfter45()
     {
-        PlayerAvatar bob = Join("Bob", 3f, 0f);
-        try
+        World.With("Bob", 3f, 0f, bob =>
         {
-            Fresh("spawn FleshIdol", "hurt 60");
-            Near<FleshIdol>().PrayRPC(true, bob.photonView.ViewID);
+            World.Fresh("spawn FleshIdol", "hurt 60");
+            World.Near<FleshIdol>().PrayRPC(true, bob.photonView.ViewID);
             World.Play("wait 19.9");
             Assert.Equal(40, World.Me.playerHealth.health);
             World.Play("wait 10.1");
@@ -254,14 +212,13 @@ public class PressTests
             Assert.Equal(20f, PlayerController.instance.EnergyCurrent);
             World.Play("wait 14.1");
             Assert.Equal(40f, PlayerController.instance.EnergyCurrent);
-        }
-        finally { Leave(bob); }
+        });
     }
 
     // The four tubes' digits as shown, '-' for an unlit tube.
     static string Tubes()
     {
-        Transform model = Near<BackwardClock>().transform.Find("Backward Clock Model");
+        Transform model = World.Near<BackwardClock>().transform.Find("Backward Clock Model");
         return string.Concat(Enumerable.Range(0, 4).Select(i => model.Find("Tube " + i).Find("Digit").GetComponent<MeshRenderer>())
             .Select(d => d.enabled ? d.sharedMaterial.name[^1] : '-'));
     }
@@ -269,7 +226,7 @@ public class PressTests
     static string Crank(int times) => World.Play(Enumerable.Repeat(new[] { "press", "wait 1.3" }, times).SelectMany(c => c).ToArray());
 
     // A clock in hand.
-    static void Clock() => Fresh("spawn BackwardClock", "grab BackwardClock");
+    static void Clock() => World.Fresh("spawn BackwardClock", "grab BackwardClock");
 
     [Fact]
     public void FiveCranksWindTheClockAndTheOneWhoWoundItStaysBehind()

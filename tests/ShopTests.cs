@@ -11,20 +11,7 @@ public class ShopTests
 {
     static PlayerHealth Health => World.Me.playerHealth;
     static PlayerController Body => PlayerController.instance;
-    static T Only<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
-    static PlayerAvatar Other(string name) => GameDirector.instance.PlayerList.Single(p => p.playerName == name);
-
-    // Other players joined for a test leave the world again.
-    static void Leave(params string[] names)
-    {
-        foreach (PlayerAvatar p in GameDirector.instance.PlayerList.Where(p => names.Contains(p.playerName)).ToList())
-        {
-            GameDirector.instance.PlayerList.Remove(p);
-            Object.Destroy(p.playerDeathHead.gameObject);
-            Object.Destroy(p.gameObject);
-        }
-        World.Play("wait 0.1");
-    }
+    static T Only<T>() where T : Component => World.All<T>().Single();
 
     // ---------------------------------------------------------------- Luminous Bracelet
 
@@ -115,7 +102,7 @@ public class ShopTests
     [Fact]
     public void TheHeartLendsStrengthFromTheInventoryAndLettingGoTooSoonKills()
     {
-        World.Fresh("wait 5", "spawn HeartOfAspiration", "wait 0.1");     // no held message left over
+        World.Fresh("spawn HeartOfAspiration", "wait 0.1");
         Assert.Equal(1f, Beat.pitch);
         Assert.Contains("Info: The Heart of Aspiration - Don't let go: 30", World.Play("grab HeartOfAspiration", "wait 0.1"));
         Assert.Equal(2f, Beat.pitch);
@@ -191,9 +178,9 @@ public class ShopTests
     [Fact]
     public void SapHealsToFullThenRegensAndARootBurstsTheDrinker()
     {
-        try
+        World.With("Near", 3f, 0f, near => World.With("Far", 6.5f, 0f, far =>
         {
-            World.Fresh("player SapNear 3 0", "player SapFar 6.5 0", "hurt 50", "spawn GiantTreeSap", "grab GiantTreeSap");
+            World.Fresh("hurt 50", "spawn GiantTreeSap", "grab GiantTreeSap");
             string drink = World.Play("press");
             Assert.Contains("Info: The sap is sweet. Your wounds close.", drink);
             Assert.Contains("drink 1 by Player, 0% chance; safe.", drink);
@@ -207,10 +194,9 @@ public class ShopTests
             Assert.Contains("Can't move: input is disabled.", World.Play("move 1 0"));
             Assert.DoesNotContain("dies", World.Play("wait 1.8"));
             Assert.Contains("Player dies.", World.Play("wait 0.2"));
-            Assert.Equal(60, Other("SapNear").playerHealth.health);
-            Assert.Equal(100, Other("SapFar").playerHealth.health);
-        }
-        finally { Leave("SapNear", "SapFar"); }
+            Assert.Equal(60, near.playerHealth.health);
+            Assert.Equal(100, far.playerHealth.health);
+        }));
     }
 
     [Fact]

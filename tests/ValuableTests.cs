@@ -8,40 +8,9 @@ using Xunit;
 namespace LobCorpItems.Tests;
 
 // One Sin, The Red Shoes, Theresia, You're Bald..., We Can Change Anything, Mirror of Adjustment.
-public class ValuableTests : IDisposable
+public class ValuableTests
 {
-    // Held messages and grab locks run out before the next test.
-    public void Dispose() => World.Play("drop", "wait 7");
-
-    // A new level, the player at full health and energy; then the commands.
-    static string Fresh(params string[] commands)
-    {
-        string level = World.Fresh();
-        World.Me.playerHealth.health = World.Me.playerHealth.maxHealth;
-        PlayerController.instance.EnergyCurrent = PlayerController.instance.EnergyStart;
-        return level + World.Play(commands);
-    }
-
     static int Health => World.Me.playerHealth.health;
-
-    // The spawned one: the level's own loot lies 30 m and more away.
-    static T Near<T>() where T : Component => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-        .OrderBy(c => Vector3.Distance(c.transform.position, World.Me.transform.position)).First();
-
-    // Another player for the time of a test.
-    static void With(string name, float x, float z, Action<PlayerAvatar> test)
-    {
-        World.Play($"player {name} {x} {z}");
-        PlayerAvatar other = GameDirector.instance.PlayerList.Last();
-        try { test(other); }
-        finally
-        {
-            GameDirector.instance.PlayerList.Remove(other);
-            UnityEngine.Object.Destroy(other.playerDeathHead.gameObject);
-            UnityEngine.Object.Destroy(other.gameObject);
-            World.Play("wait 0.1");
-        }
-    }
 
     static void Hold(PlayerAvatar p, PhysGrabObject g)
     {
@@ -54,31 +23,31 @@ public class ValuableTests : IDisposable
     [Fact]
     public void OneSinForgivesAKneelingPlayerEverySixSecondsAndHovers()
     {
-        Fresh("spawn OneBadManyGood 1.5", "hurt 30", "move 0 -1", "move 0 1", "crouch", "look down", "wait 5.9");
+        World.Fresh("spawn OneBadManyGood 1.5", "hurt 30", "move 0 -1", "move 0 1", "crouch", "look down", "wait 5.9");
         Assert.Equal(70, Health);
         Assert.Contains("Info: Your sins are forgiven.", World.Play("wait 0.2"));
         Assert.Equal(75, Health);
         Assert.Equal(PlayerController.instance.EnergyStart, PlayerController.instance.EnergyCurrent);
         Assert.Contains("Info: Your sins are forgiven.", World.Play("wait 6"));
         Assert.Equal(80, Health);
-        Assert.InRange(Near<OneSin>().transform.position.y, 0.99f, 1.11f);
+        Assert.InRange(World.Near<OneSin>().transform.position.y, 0.99f, 1.11f);
     }
 
     [Fact]
     public void StandingLookingAheadOrKneelingOutOfRangeIsNoConfession()
     {
-        Fresh("spawn OneBadManyGood 1.5", "hurt 30", "crouch", "look down", "wait 4", "stand", "wait 0.1", "crouch", "wait 4",
+        World.Fresh("spawn OneBadManyGood 1.5", "hurt 30", "crouch", "look down", "wait 4", "stand", "wait 0.1", "crouch", "wait 4",
             "look ahead", "wait 0.1", "look down", "wait 4");
         Assert.Equal(70, Health);
         Assert.Contains("forgiven", World.Play("wait 2.1"));
 
-        Fresh("spawn OneBadManyGood 3.6", "hurt 30", "crouch", "look down", "wait 7");
+        World.Fresh("spawn OneBadManyGood 3.6", "hurt 30", "crouch", "look down", "wait 7");
         Assert.Equal(70, Health);
     }
 
     // ---------------------------------------------------------------- The Red Shoes
 
-    static RedShoes Shoes => Near<RedShoes>();
+    static RedShoes Shoes => World.Near<RedShoes>();
     static bool PairShown => Shoes.transform.Find("Red Shoes Model").GetComponentsInChildren<Renderer>(true).All(r => r.enabled);
 
     // Seconds until they are put on, waited a second at a time.
@@ -92,7 +61,7 @@ public class ValuableTests : IDisposable
     [Fact]
     public void RedShoesSeenArePutOnTheOneWhoSawThemAndDropWhenTheyDie()
     {
-        Fresh("spawn Red Shoes 3");
+        World.Fresh("spawn Red Shoes 3");
         Assert.InRange(UntilWorn(), 59, 150);
         Assert.Equal(2, Game.Worn(World.Me).Count(n => n.StartsWith("Red Shoe (worn)")));
         Assert.False(PairShown);
@@ -113,7 +82,7 @@ public class ValuableTests : IDisposable
         foreach (string[] unseen in new[] { new[] { "spawn Red Shoes 16" }, new[] { "wait 0.1", "spawn Red Shoes -3" },
             new[] { "spawn We Can Change 1.5", "spawn Red Shoes 3" } })
         {
-            Fresh(unseen);
+            World.Fresh(unseen);
             Assert.Equal(160, UntilWorn());
         }
     }
@@ -121,7 +90,7 @@ public class ValuableTests : IDisposable
     [Fact]
     public void AHolderPressingInteractPutsThemOnAtOnce()
     {
-        Fresh("spawn Red Shoes 1.5", "grab Red Shoes");
+        World.Fresh("spawn Red Shoes 1.5", "grab Red Shoes");
         string put = World.Play("press");
         Assert.Contains("Info: They won't come off.", put);
         Assert.Matches("Chat: Player: ", put);
@@ -132,9 +101,9 @@ public class ValuableTests : IDisposable
     [Fact]
     public void ShoesDroppedByADeadWearerAreSeenAfresh()
     {
-        With("Bob", 0f, 5f, bob =>
+        World.With("Bob", 0f, 5f, bob =>
         {
-            Fresh("spawn Red Shoes 3", "wait 0.5");
+            World.Fresh("spawn Red Shoes 3", "wait 0.5");
             Shoes.WearRPC(bob.photonView.ViewID);
             World.Play("wait 0.1");
             Assert.Equal(2, Game.Worn(bob).Length);
@@ -151,13 +120,13 @@ public class ValuableTests : IDisposable
 
     // ---------------------------------------------------------------- Theresia
 
-    static Theresia Box => Near<Theresia>();
+    static Theresia Box => World.Near<Theresia>();
     static AudioSource Tune => Box.GetComponentInChildren<AudioSource>(true);
 
     [Fact]
     public void TheresiaHealsWhileHeldForThirtySecondsInAllThenDrains()
     {
-        Fresh("hurt 70", "spawn Theresia 1.5", "grab Theresia", "wait 10");
+        World.Fresh("hurt 70", "spawn Theresia 1.5", "grab Theresia", "wait 10");
         Assert.InRange(Health, 49, 51);
         Assert.True(Tune.isPlaying);
 
@@ -184,9 +153,9 @@ public class ValuableTests : IDisposable
     [Fact]
     public void TheresiaTouchesOnlyPlayersInRangeAndHerDancerTurnsFasterWhenSheHarms()
     {
-        With("Bob", 20f, 0f, bob =>
+        World.With("Bob", 20f, 0f, bob =>
         {
-            Fresh("hurt 50", "spawn Theresia 1.5");
+            World.Fresh("hurt 50", "spawn Theresia 1.5");
             Hold(bob, Box.GetComponent<PhysGrabObject>());
             World.Play("wait 5");
             Assert.Equal(50, Health);
@@ -206,7 +175,7 @@ public class ValuableTests : IDisposable
 
     // ---------------------------------------------------------------- You're Bald...
 
-    static Bald Ball => Near<Bald>();
+    static Bald Ball => World.Near<Bald>();
     static string Face => Ball.transform.Find("Bald Model").GetComponent<MeshRenderer>().sharedMaterial.name.Replace("You're Bald bald_", "");
     static bool HasHair => MetaManager.instance.cosmeticEquipped.Contains(0);
 
@@ -236,7 +205,7 @@ public class ValuableTests : IDisposable
     [Fact]
     public void HairNearYoureBaldForFiveSecondsComesOffAndEveryoneIsBald() => Hair(true, () =>
     {
-        Fresh("spawn Bald 0.4", "wait 4.8");
+        World.Fresh("spawn Bald 0.4", "wait 4.8");
         Assert.Equal("balding", Face);
         Assert.InRange(Ball.transform.position.y, 1.03f, 1.17f);
         Assert.True(HasHair);
@@ -253,13 +222,13 @@ public class ValuableTests : IDisposable
     [Fact]
     public void TimeAwayCountsDownAndInteractShavesAtOnce() => Hair(true, () =>
     {
-        Fresh("spawn Bald 0.4", "wait 3", "move 0 -2", "wait 1", "move 0 2", "wait 2.8");
+        World.Fresh("spawn Bald 0.4", "wait 3", "move 0 -2", "wait 1", "move 0 2", "wait 2.8");
         Assert.True(HasHair);
         Assert.Contains("You're bald!", World.Play("wait 0.4"));
 
         Hair(true, () =>
         {
-            Fresh("spawn Bald 1.5", "grab Bald", "wait 0.5");
+            World.Fresh("spawn Bald 1.5", "grab Bald", "wait 0.5");
             Assert.Equal("notbald", Face);
             string pressed = World.Play("press");
             Assert.Contains("Info: You're bald!", pressed);
@@ -273,13 +242,14 @@ public class ValuableTests : IDisposable
     {
         Hair(false, () =>
         {
-            Assert.DoesNotContain("Everyone is bald!", Fresh("spawn Bald 1.5", "wait 1"));
+            World.Fresh();
+            Assert.DoesNotContain("Everyone is bald!", World.Play("spawn Bald 1.5", "wait 1"));
             Assert.Equal("notbald", Face);
         });
-        With("Bob", 0f, 10f, bob => Hair(true, () =>
+        World.With("Bob", 0f, 10f, bob => Hair(true, () =>
         {
             bob.playerCosmetics.cosmeticEquipped = new List<CosmeticAsset> { MetaManager.instance.cosmeticAssets[0] };
-            string shaved = Fresh("spawn Bald 0.4", "wait 5.5");
+            string shaved = World.Fresh("spawn Bald 0.4", "wait 5.5");
             Assert.Contains("You're bald!", shaved);
             Assert.DoesNotContain("Everyone is bald!", shaved);
             Assert.Equal("notbald", Face);
@@ -288,13 +258,13 @@ public class ValuableTests : IDisposable
 
     // ---------------------------------------------------------------- We Can Change Anything
 
-    static WeCanChangeAnything Cabinet => Near<WeCanChangeAnything>();
+    static WeCanChangeAnything Cabinet => World.Near<WeCanChangeAnything>();
     static float Worth => Cabinet.GetComponent<ValuableObject>().dollarValueCurrent;
 
     [Fact]
     public void WeCanChangeAnythingTakesTheHolderInAndTurnsItsScrewsUntilTheyDie()
     {
-        Fresh("spawn We Can Change 1.5", "grab We Can Change");
+        World.Fresh("spawn We Can Change 1.5", "grab We Can Change");
         float worth = Worth;
         string shut = World.Play("press", "wait 1.9");
         Assert.Contains("Info: It won't open.", shut);
@@ -324,12 +294,12 @@ public class ValuableTests : IDisposable
         try
         {
             Plugin.MaidenDamage.Value = 1;
-            Fresh("spawn We Can Change 1.5", "grab We Can Change", "press", "wait 26");
+            World.Fresh("spawn We Can Change 1.5", "grab We Can Change", "press", "wait 26");
             Assert.InRange(Health, 25, 45);
         }
         finally { Plugin.MaidenDamage.Value = damage; }
 
-        With("Bob", 3f, 0f, bob =>
+        World.With("Bob", 3f, 0f, bob =>
         {
             World.Play("hurt 1000", "wait 0.1");
             float worth = Worth;
@@ -362,7 +332,7 @@ public class ValuableTests : IDisposable
         NoUpgrades();
         try
         {
-            Fresh("spawn Mirror 1.5", "grab Mirror", "upgrade Health 2", "upgrade Strength 3", "upgrade MapPlayerCount 1", "upgrade Range 4");
+            World.Fresh("spawn Mirror 1.5", "grab Mirror", "upgrade Health 2", "upgrade Strength 3", "upgrade MapPlayerCount 1", "upgrade Range 4");
             var before = Upgrades();
             Assert.DoesNotContain("Info: You", World.Play("press", "wait 1.9"));
             Assert.Equal(before, Upgrades());
@@ -390,10 +360,10 @@ public class ValuableTests : IDisposable
         NoUpgrades();
         try
         {
-            Assert.Contains("Info: Nothing in you to change.", Fresh("spawn Mirror 1.5", "grab Mirror", "press", "wait 2.1"));
+            Assert.Contains("Info: Nothing in you to change.", World.Fresh("spawn Mirror 1.5", "grab Mirror", "press", "wait 2.1"));
             Assert.Equal(0, Upgrades().Values.Sum());
 
-            Fresh("spawn Mirror 1.5", "grab Mirror", "seed 3", "upgrade MapPlayerCount 60", "press", "wait 2.1");
+            World.Fresh("spawn Mirror 1.5", "grab Mirror", "seed 3", "upgrade MapPlayerCount 60", "press", "wait 2.1");
             Assert.Equal(60, Upgrades().Values.Sum());
             Assert.InRange(Upgrades()["MapPlayerCount"], 0, 1);
         }

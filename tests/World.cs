@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -24,7 +25,7 @@ public static class World
             booted = true;
             Console.SetOut(new StringWriter(printed));
             Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("lobcorp-world").FullName);
-            Host.Start();
+            Example.Host.Start();
         }
         return printed.ToString();
     }
@@ -34,15 +35,58 @@ public static class World
     {
         Boot();
         int from = printed.Length;
-        foreach (string c in commands) Host.Do(c);
+        foreach (string c in commands) Example.Host.Do(c);
         return printed.ToString(from, printed.Length - from);
     }
 
-    // A fresh level with the player at full health, holding nothing.
-    public static string Fresh(params string[] commands) => Play(new[] { "drop", "level", "stand", "look ahead" }.Concat(commands).ToArray());
+    // A fresh level, once any held message and grab lock has run out, with the player at full
+    // health and energy, standing, looking ahead and holding nothing; then the commands.
+    public static string Fresh(params string[] commands)
+    {
+        string level = Play("drop", "level", "stand", "look ahead", "wait 1");
+        while (Tell.ShowingNow != null) level += Play("wait 0.5");
+        Me.playerHealth.health = Me.playerHealth.maxHealth;
+        PlayerController.instance.EnergyCurrent = PlayerController.instance.EnergyStart;
+        return level + Play(commands);
+    }
 
     public static PlayerAvatar Me => PlayerAvatar.instance;
 
-    public static T Find<T>(string name) where T : Component
-        => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault(c => c.name.StartsWith(name));
+    public static T[] All<T>() where T : Component => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+
+    public static T Find<T>(string name) where T : Component => All<T>().FirstOrDefault(c => c.name.StartsWith(name));
+
+    // The one by the player: the level's own loot lies 30 m and more away.
+    public static T Near<T>() where T : Component => All<T>().OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
+
+    // Another player, there for the time of a test.
+    public static void With(string name, float x, float z, Action<PlayerAvatar> test)
+    {
+        Play($"player {name} {x} {z}");
+        PlayerAvatar other = GameDirector.instance.PlayerList.Last();
+        try { test(other); }
+        finally
+        {
+            GameDirector.instance.PlayerList.Remove(other);
+            UnityEngine.Object.Destroy(other.playerDeathHead.gameObject);
+            UnityEngine.Object.Destroy(other.gameObject);
+            Play("wait 0.1");
+        }
+    }
+
+    // The host as a user starts it, in a working folder of its own, with a script on standard input.
+    public static string Host(string script, string folder = null)
+    {
+        var run = new ProcessStartInfo("dotnet", $"\"{typeof(Example.Host).Assembly.Location}\"")
+        {
+            WorkingDirectory = folder ?? Directory.CreateTempSubdirectory("lobcorp-host").FullName,
+            RedirectStandardInput = true, RedirectStandardOutput = true,
+        };
+        using Process host = Process.Start(run);
+        host.StandardInput.Write(script);
+        host.StandardInput.Close();
+        string output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        return output;
+    }
 }
