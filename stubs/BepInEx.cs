@@ -58,7 +58,7 @@ namespace BepInEx.Bootstrap
     {
         static readonly ManualLogSource log = new ManualLogSource("BepInEx");
         static GameObject manager;
-        public static readonly List<string> Loaded = new List<string>();
+        static readonly List<string> Loaded = new List<string>();
 
         // Each plugin in the order given, skipped when a hard dependency hasn't loaded before it.
         public static void Start(params Type[] plugins)
@@ -185,8 +185,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath => path;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -243,9 +243,8 @@ public class CameraAim : MonoBehaviour
 public class CameraGlitch : MonoBehaviour
 {
     public static CameraGlitch Instance;
-    public int played;
     void Awake() => Instance = this;
-    public void PlayShort() => played++;
+    public void PlayShort() { }
 }
 
 public class PhysAttribute : ScriptableObject { public float mass = 1f; }
@@ -360,7 +359,7 @@ public class PhysGrabObject : MonoBehaviour
     public Rigidbody rb;
     public PhotonView photonView;
     public Vector3 centerPoint;
-    internal float grabDisableTimer, zeroGravityTimer, kinematicTimer, indestructibleTimer, massOverride, verticalOffset;
+    internal float grabDisableTimer, zeroGravityTimer, kinematicTimer;
     bool madeKinematic;
 
     void Awake()
@@ -376,7 +375,6 @@ public class PhysGrabObject : MonoBehaviour
         grabDisableTimer -= dt;
         zeroGravityTimer -= dt;
         kinematicTimer -= dt;
-        indestructibleTimer -= dt;
         playerGrabbing.RemoveAll(g => !g || g.grabbedPhysGrabObject != this);
         grabbed = playerGrabbing.Count > 0;
         grabbedLocal = playerGrabbing.Any(g => g.playerAvatar && g.playerAvatar.isLocal);
@@ -412,12 +410,14 @@ public class PhysGrabObject : MonoBehaviour
     }
 
     public void OverrideZeroGravity(float time = 0.1f) => zeroGravityTimer = Mathf.Max(zeroGravityTimer, time);
+    public void OverrideGrabDisable(float time) => grabDisableTimer = Mathf.Max(grabDisableTimer, time);
+
+    // Held here, an object sits at the hold point and nothing breaks: its feel in hand doesn't matter.
     public void OverrideTorqueStrength(float value, float time = 0.1f) { }
     public void OverrideAngularDrag(float value, float time = 0.1f) { }
-    public void OverrideMass(float value, float time = 0.1f) => massOverride = value;
-    public void OverrideGrabVerticalPosition(float pos) => verticalOffset = pos;
-    public void OverrideGrabDisable(float time) => grabDisableTimer = Mathf.Max(grabDisableTimer, time);
-    public void OverrideIndestructible(float time = 0.1f) => indestructibleTimer = Mathf.Max(indestructibleTimer, time);
+    public void OverrideMass(float value, float time = 0.1f) { }
+    public void OverrideGrabVerticalPosition(float pos) { }
+    public void OverrideIndestructible(float time = 0.1f) { }
 
     public void OverrideKinematic(float time = 0.1f)
     {

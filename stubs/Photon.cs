@@ -12,7 +12,6 @@ namespace Photon.Realtime
 {
     public class Player
     {
-        public int ActorNumber { get; internal set; } = 1;
         public bool IsMasterClient => true;
     }
 }

@@ -123,9 +123,7 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => values[Shader.PropertyToID(name + "_ST.offset")] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out string v) ? v : "";
 
         T Get<T>(string name, T fallback) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is T t ? t : fallback;
     }
@@ -152,13 +150,8 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
-            mipmapCount = mipChain ? 1 + (int)Math.Log(Math.Max(width, height), 2) : 1;
         }
-
-        public TextureFormat format { get; }
-        public int mipmapCount { get; private set; }
 
         public static Texture2D whiteTexture
         {
@@ -205,7 +198,6 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
         public IndexFormat indexFormat { get; set; }
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
 
         public void RecalculateBounds()

@@ -22,16 +22,13 @@ namespace UnityEngine
     public class Object
     {
         internal static readonly List<Object> Live = new List<Object>();
-        static int lastId;
         internal bool destroyed;
-        internal readonly int id = ++lastId;
         string objectName;
 
         public Object() { Live.Add(this); }
 
         public virtual string name { get => objectName ?? ""; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         // Unity's fake null: a destroyed object is false and equal to null.
@@ -211,7 +208,6 @@ namespace UnityEngine
         internal bool awoken, started, enabledCalled;
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
         public void Invoke(string methodName, float time) => EngineLoop.Invoke(this, methodName, time);
     }
 
@@ -235,7 +231,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup { get; internal set; }
@@ -287,15 +282,13 @@ namespace UnityEngine
         public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 position { get => par ? par.TransformPoint(lp) : lp; set => lp = par ? par.InverseTransformPoint(value) : value; }
         public Quaternion rotation { get => par ? par.rotation * lr : lr; set => lr = par ? Quaternion.Inverse(par.rotation) * value : value; }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => par ? Vector3.Scale(par.lossyScale, ls) : ls;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
-        public Transform parent { get => par; set => SetParent(value, true); }
+        public Transform parent => par;
         public Transform root => par ? par.root : this;
-        public int childCount => kids.Count;
-        public Transform GetChild(int index) => kids[index];
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -325,8 +318,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -418,7 +409,6 @@ namespace UnityEngine
         public static void Step()
         {
             Time.frameCount++;
-            Time.unscaledDeltaTime = FrameSeconds;
             Time.realtimeSinceStartup += FrameSeconds;
             Time.deltaTime = FrameSeconds * Time.timeScale;
             Time.time += Time.deltaTime;
