@@ -77,4 +77,16 @@ public class HostTests
         }
         finally { Chance(0.25f); }
     }
+
+    [Fact]
+    public void TheTestHookPutsDontTouchMeOnClearFloorInFrontOfThePlayer()
+    {
+        World.Fresh();
+        Assert.Equal("Placed Don't Touch Me 1.5 m away", DontTouchMe.SpawnForTest());
+        World.Play("wait 0.5");
+        Assert.Equal(1.5f, World.Near<DontTouchMe>().transform.position.z, 1);
+
+        World.Play("move 0 -45", "wait 0.1");
+        Assert.Equal("No clear floor in front of you for Don't Touch Me", DontTouchMe.SpawnForTest());
+    }
 }
