@@ -18,7 +18,7 @@ namespace Photon.Realtime
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : Dictionary<object, object> { }
+    public class Hashtable { }
 }
 
 namespace Photon.Pun
