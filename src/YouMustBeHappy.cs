@@ -77,7 +77,7 @@ namespace LobCorpItems
         {
             Assets.Play(Assets.LoadSound(UseSound), this.transform, Plugin.HappyVolume.Value, 12f);
 
-            PlayerAvatar player = WhoIs(who);
+            PlayerAvatar player = SemiFunc.PlayerAvatarGetFromPhotonID(who);
             if (!player) return;
             if (usedIn != LevelGenerator.Instance) { uses.Clear(); usedIn = LevelGenerator.Instance; }
             int used = uses[who] = uses.GetValueOrDefault(who, 0) + 1;
@@ -94,13 +94,6 @@ namespace LobCorpItems
                 Doom.Begin();
             }
             Tell.Local(tooHappy ? "You are too happy. It can't last." : "You are happy.", 4f);
-        }
-
-        private static PlayerAvatar WhoIs(int viewId)
-        {
-            if (viewId < 0) return null;
-            PhotonView view = PhotonView.Find(viewId);
-            return view ? view.GetComponent<PlayerAvatar>() : null;
         }
 
         // Kept across the level change. A few seconds after the next level has generated and the

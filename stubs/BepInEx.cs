@@ -148,16 +148,18 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                this.value = description.AcceptableValues != null ? (T)description.AcceptableValues.Clamp(value) : value;
+                Take(value);
                 file.Save();
             }
         }
 
+        // A value out of the acceptable range is clamped into it.
+        internal void Take(T v) => value = description.AcceptableValues != null ? (T)description.AcceptableValues.Clamp(v) : v;
+
         internal override void Read(string text)
         {
-            try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
-            catch (FormatException) { return; }
-            if (description.AcceptableValues != null) value = (T)description.AcceptableValues.Clamp(value);
+            try { Take((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+            catch (FormatException) { }
         }
     }
 
@@ -193,8 +195,8 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T> { file = this, section = section, key = key, description = configDescription, boxedDefault = defaultValue };
             entries.Add(entry);
-            entry.Read(Write(defaultValue));
-            // A value saved in the file wins over the default; one out of range is clamped.
+            entry.Take(defaultValue);
+            // A value saved in the file wins over the default.
             if (stored.TryGetValue((section, key), out string text)) entry.Read(text);
             Save();
             return entry;

@@ -368,9 +368,11 @@ public class PhysGrabObject : MonoBehaviour
     public Vector3 centerPoint;
     internal float grabDisableTimer, zeroGravityTimer, kinematicTimer;
     bool madeKinematic;
+    ItemEquippable slot;
 
     void Awake()
     {
+        slot = GetComponent<ItemEquippable>();
         rb = GetComponent<Rigidbody>();
         photonView = GetComponent<PhotonView>();
         impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
@@ -394,7 +396,6 @@ public class PhysGrabObject : MonoBehaviour
         rb.useGravity = zeroGravityTimer <= 0f;
         if (kinematicTimer > 0f) { rb.isKinematic = madeKinematic = true; }
         else if (madeKinematic) { rb.isKinematic = madeKinematic = false; }
-        ItemEquippable slot = GetComponent<ItemEquippable>();
         if (playerGrabbing.Count > 0 && playerGrabbing[0])
         {
             rb.position += playerGrabbing[0].physGrabPointPullerPosition - Center();

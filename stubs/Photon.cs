@@ -61,7 +61,7 @@ namespace Photon.Pun
         {
             if (target == RpcTarget.Others) return;
             var info = new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer };
-            foreach (MonoBehaviour mb in GetComponents())
+            foreach (MonoBehaviour mb in gameObject.components.OfType<MonoBehaviour>().ToArray())
                 foreach (MethodInfo m in mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     if (m.Name != methodName || !m.IsDefined(typeof(PunRPC))) continue;
@@ -72,7 +72,5 @@ namespace Photon.Pun
                     catch (TargetInvocationException e) { EngineLoop.LogError(e.InnerException); }
                 }
         }
-
-        MonoBehaviour[] GetComponents() => gameObject.GetComponentsInChildren<MonoBehaviour>(true).Where(m => m.gameObject == gameObject).ToArray();
     }
 }
