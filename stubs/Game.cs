@@ -79,11 +79,11 @@ public class RunManager : MonoBehaviour
     public int levelsCompleted;
     void Awake() => instance = this;
 
-    // The next level (or the shop) loads at the end of the frame; it is built once it has.
+    // The next level (or the shop, or the same level when not completed) loads at the end of the frame; it is built once it has.
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {
         if (_changeLevelType == ChangeLevelType.Shop) levelCurrent = levelShop;
-        else levelCurrent = levels[levelsCompleted++ % levels.Count];
+        else if (_completedLevel) levelCurrent = levels[levelsCompleted++ % levels.Count];
         foreach (PlayerAvatar p in GameDirector.instance.PlayerList) p.spawned = false;
         UnityEngine.SceneManagement.SceneManager.LoadScene(levelCurrent.name);
     }

@@ -232,10 +232,12 @@ public class PressTests
     public void FiveCranksWindTheClockAndTheOneWhoWoundItStaysBehind()
     {
         Clock();
+        RunManager run = RunManager.instance;
+        string wound = $"{run.levelCurrent.name} loads (level {run.levelsCompleted}).";
         Assert.Contains("Info: The hands begin to turn backwards.", Crank(5));
         string arrived = World.Play("wait 8.4");
         Assert.Contains("Backward Clock: the level goes back to its start.", arrived);
-        Assert.Contains("loads (level", arrived);
+        Assert.Contains(wound, arrived);
 
         string stopped = World.Play("wait 1", "spawn BackwardClock", "grab BackwardClock", "press", "wait 1.2");
         Assert.Contains("Info: Backward Clock - It has stopped.", stopped);
