@@ -138,15 +138,15 @@ internal class Aspiration : MonoBehaviour
         Loot.FrameIcon(obj, isHeart ? Assets.LoadMesh(HeartMesh).bounds : Assets.LoadMesh(NotesMesh).bounds,
             isHeart ? 0f : 40f, 1.15f);
 
-        var series = UnityEngine.Object.Instantiate(baseItem);
-        series.name = prefab;
-        series.itemName = display;
-        series.itemNameLocalized = null;
-        series.description = isHeart
+        var item = UnityEngine.Object.Instantiate(baseItem);
+        item.name = prefab;
+        item.itemName = display;
+        item.itemNameLocalized = null;
+        item.description = isHeart
             ? "A heart without an owner; it still beats. Keep it in your inventory and it lends you its strength. Never let it go too soon."
             : "Old notes in a mad researcher's hand. Keep them in your inventory and you'll never tire. Never put them down too soon.";
-        series.itemType = SemiFunc.itemType.item_power_crystal;
-        series.itemVolume = SemiFunc.itemVolume.small;
+        item.itemType = SemiFunc.itemType.item_power_crystal;
+        item.itemVolume = SemiFunc.itemVolume.small;
         var value = ScriptableObject.CreateInstance<Value>();
         value.name = "Value - " + display;
         int vMin = isHeart ? Plugin.HeartPriceMin.Value : Plugin.NotesPriceMin.Value;
@@ -155,11 +155,11 @@ internal class Aspiration : MonoBehaviour
         // Both bounds are a quarter of the configured prices, and the maximum never falls below
         // the minimum. A minimum of 800 and a maximum of 600 give 200 and 200.
         value.valueMax = Mathf.Max(vMin, vMax) / 4f;
-        series.value = value;
+        item.value = value;
         // The item and value assets are created at runtime, so they are kept across scene loads.
-        UnityEngine.Object.DontDestroyOnLoad(series);
+        UnityEngine.Object.DontDestroyOnLoad(item);
         UnityEngine.Object.DontDestroyOnLoad(value);
-        obj.GetComponent<ItemAttributes>().item = series;
+        obj.GetComponent<ItemAttributes>().item = item;
 
         obj.AddComponent<Aspiration>().kind = kind;
         // A refused registration stops the build with an exception.
