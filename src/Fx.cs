@@ -94,11 +94,10 @@ internal static class Fx
         if (Template)
         {
             var src = Template;
-            var nm = new Material(src) { name = "LobCorp FX " + tex };
+            m = new Material(src) { name = "LobCorp FX " + tex };
 
             // Every colour property is turned grey at its brightest channel, alpha kept,
             // so the game's own tint does not colour the bitmap.
-            m = nm;
             // Every texture slot the shader has gets the bitmap, at scale 1 and offset 0, so it
             // fills the sprite exactly once.
             foreach (var p in TexProps)
