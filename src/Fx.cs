@@ -96,8 +96,6 @@ internal static class Fx
             var src = Template;
             m = new Material(src) { name = "LobCorp FX " + tex };
 
-            // Every colour property is turned grey at its brightest channel, alpha kept,
-            // so the game's own tint does not colour the bitmap.
             // Every texture slot the shader has gets the bitmap, at scale 1 and offset 0, so it
             // fills the sprite exactly once.
             foreach (var p in TexProps)
@@ -107,6 +105,8 @@ internal static class Fx
                     m.SetTextureScale(p, Vector2.one);
                     m.SetTextureOffset(p, Vector2.zero);
                 }
+            // Every colour property is turned grey at its brightest channel, alpha kept,
+            // so the game's own tint does not colour the bitmap.
             var shader = m.shader;
             for (int i = 0; i < shader.GetPropertyCount(); i++)
                 if (shader.GetPropertyType(i) == ShaderPropertyType.Color)
