@@ -489,8 +489,8 @@ namespace LobCorpItems {
                     p.flashlightController.hideFlashlight = false;
                 }
             }
-            foreach (List<Renderer> pair in arms.Values) {
-                foreach (Renderer r in pair) {
+            foreach (List<Renderer> renderers in arms.Values) {
+                foreach (Renderer r in renderers) {
                     if (r) { r.enabled = true; }
                 }
             }
