@@ -24,13 +24,13 @@ internal static class Loot
     /// <summary>Frames an item's icon camera onto its model: optionally pitches the anchor, then backs off until every corner of the bounds fits the view and clears the near plane.</summary>
     internal static void FrameIcon(GameObject root, Bounds local, float pitch = 0f, float margin = 1.15f)
     {
-        Transform cam = root.transform.Find("SemiIcon Maker");
-        if (!cam) return;
-        SemiIconMaker maker = cam.GetComponent<SemiIconMaker>();
-        Camera c = maker && maker.iconCamera ? maker.iconCamera : cam.GetComponentInChildren<Camera>(true);
-        Transform eye = c ? c.transform : cam;
+        Transform anchor = root.transform.Find("SemiIcon Maker");
+        if (!anchor) return;
+        SemiIconMaker maker = anchor.GetComponent<SemiIconMaker>();
+        Camera c = maker && maker.iconCamera ? maker.iconCamera : anchor.GetComponentInChildren<Camera>(true);
+        Transform eye = c ? c.transform : anchor;
         // Turns the anchor about the camera's own right axis, tilting the view by pitch degrees.
-        if (pitch != 0f) cam.rotation = Quaternion.AngleAxis(pitch, eye.right) * cam.rotation;
+        if (pitch != 0f) anchor.rotation = Quaternion.AngleAxis(pitch, eye.right) * anchor.rotation;
 
         // the horizontal extent follows the render texture's aspect
         float yScale = Mathf.Tan((c ? c.fieldOfView : 30f) * 0.5f * Mathf.Deg2Rad);
@@ -58,7 +58,7 @@ internal static class Loot
         Vector3 target = tr.TransformPoint(local.center - fw * extra);
         // Moving the anchor by the camera's offset lands the child camera on the target without
         // changing its aim.
-        cam.position += target - eye.position;                                // the anchor keeps its aim and slides until the camera is at the target
+        anchor.position += target - eye.position;                             // the anchor keeps its aim and slides until the camera is at the target
     }
     internal const string SolidSmall = "Valuables/02 Small/Valuable Museum Car";
     internal static readonly string[] Small = { "Valuables/02 Small/Valuable Wizard Love Potion", SolidSmall };
