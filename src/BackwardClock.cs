@@ -653,12 +653,12 @@ namespace LobCorpItems
                 instance = go.AddComponent<Fate>();
                 instance.steamId = cranker ? cranker.steamID : null;
                 instance.isMe = me;
-                instance.startScene = (int)SceneManager.GetActiveScene().handle;
+                instance.startScene = SceneManager.GetActiveScene().handle;
             }
 
             private void Update()
             {
-                int scene = (int)SceneManager.GetActiveScene().handle;
+                int scene = SceneManager.GetActiveScene().handle;
                 if (!arrived)
                 {
                     // The handle changes when the next scene loads, so this waits until the old
