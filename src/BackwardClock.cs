@@ -302,8 +302,8 @@ namespace LobCorpItems
             }
 
             // The digits count down, slowly at first and faster as the charge goes on.
-            float textime = Mathf.Lerp(0.25f, 0.02f, (Time.time - chargeStart) / Plugin.ClockChargeSeconds.Value);
-            if (charging && Time.time - counterAt > textime)
+            float tickEvery = Mathf.Lerp(0.25f, 0.02f, (Time.time - chargeStart) / Plugin.ClockChargeSeconds.Value);
+            if (charging && Time.time - counterAt > tickEvery)
             {
                 counterAt = Time.time;
                 // The counter runs down from the four kept digits and wraps from 0 to 9999.
