@@ -527,7 +527,7 @@ namespace LobCorpItems
             }
             if (roomGlow)
             {
-                // The light rises from 0.5 to 6 and flickers between 85% and 100%. At p = 0.5 it
+                // The light rises from 0.5 to 6 and flickers between 70% and 100%. At p = 0.5 it
                 // is 3.25 times that flicker.
                 roomGlow.intensity = Mathf.Lerp(0.5f, 6f, p) * (0.85f
                                                                 + 0.15f * Mathf.Sin(Time.time * 23f));
