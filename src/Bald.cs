@@ -370,13 +370,13 @@ namespace LobCorpItems {
 			if (!hasFloor)
 				return;
 			float ceiling = Nearest(rb.position + Vector3.up * Height, Vector3.up, 3, out bool hasCeiling);
-			float actual = floor + Plugin.BaldHover.Value;
+			float target = floor + Plugin.BaldHover.Value;
 			if (hasCeiling)
-				actual = Mathf.Min(actual, ceiling - Height - 0.1f);
+				target = Mathf.Min(target, ceiling - Height - 0.1f);
 			// Never lower than 0.05 above the floor, even under a low ceiling. Bob is ±0.06 m with
 			// a random phase per item.
-			actual = Mathf.Max(actual, floor + 0.05f) + Mathf.Sin((Time.time + bobPhase) * 1.3f) * 0.06f;
-			float error = actual - rb.position.y;
+			target = Mathf.Max(target, floor + 0.05f) + Mathf.Sin((Time.time + bobPhase) * 1.3f) * 0.06f;
+			float error = target - rb.position.y;
 			float vy = rb.linearVelocity.y;
 			// Spring-damper: being 0.5 m low gives 15 m/s² up, less 7 times the vertical speed.
 			var force = Vector3.up * (Mathf.Clamp(error, -0.8f, 0.8f) * 30 - vy * 7);
