@@ -35,7 +35,7 @@ namespace LobCorpItems {
 		Collider[] mine;
 		Transform model;
 		MeshRenderer face;
-		float bobPhase, working, spin;
+		float bobPhase, shaveTime, spin;
 		bool started, wasAllBald, shavedSomeone;
 		static bool IsHair(SemiFunc.CosmeticType t) => System.Array.IndexOf(HairTypes, t) >= 0;
 
@@ -165,9 +165,9 @@ namespace LobCorpItems {
 			bool shaving = Alive(me) && Near(me) && HasHair(me);
 			// Time near the item decays rather than resets. With BaldSeconds 3, two seconds near
 			// and then half a second away leaves 1.5, so 1.5 more seconds are needed.
-			working = shaving ? working + Time.deltaTime : Mathf.Max(0, working - Time.deltaTime);
-			if (shaving && working >= Plugin.BaldSeconds.Value) {
-				working = 0;
+			shaveTime = shaving ? shaveTime + Time.deltaTime : Mathf.Max(0, shaveTime - Time.deltaTime);
+			if (shaving && shaveTime >= Plugin.BaldSeconds.Value) {
+				shaveTime = 0;
 				ShaveMe();
 			}
 			bool anyHair = false, hairNear = false;
