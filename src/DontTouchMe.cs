@@ -87,15 +87,15 @@ internal class DontTouchMe : MonoBehaviour
         }
 
         // First the level's own valuable spots, where nothing else already sits...
-        var rooms = new List<ValuableVolume>(Object.FindObjectsByType<ValuableVolume>(
+        var spots = new List<ValuableVolume>(Object.FindObjectsByType<ValuableVolume>(
             FindObjectsInactive.Exclude, FindObjectsSortMode.None));
-        rooms.RemoveAll(s => s.VolumeType < ValuableVolume.Type.Small || s.VolumeType > ValuableVolume.Type.Big);
-        for (var tries = 0; tries < 30 && rooms.Count > 0; tries++)
+        spots.RemoveAll(s => s.VolumeType < ValuableVolume.Type.Small || s.VolumeType > ValuableVolume.Type.Big);
+        for (var tries = 0; tries < 30 && spots.Count > 0; tries++)
         {
-            var room = rooms[Random.Range(0, rooms.Count)];
-            rooms.Remove(room);
+            var spot = spots[Random.Range(0, spots.Count)];
+            spots.Remove(spot);
 
-            var at = room.transform.position + Vector3.up * ButtonH;
+            var at = spot.transform.position + Vector3.up * ButtonH;
             var cramped = false;
             foreach (var hit in Physics.OverlapSphere(at + Vector3.up * 0.2f, 0.3f,
                 -1, QueryTriggerInteraction.Ignore))
