@@ -242,16 +242,16 @@ internal class DontTouchMe : MonoBehaviour
         last = (int)outcome;
 
         var points = outcome == Outcome.Blast ? BlastPoints() : new Vector3[0];
-        var witness = presser.photonView ? presser.photonView.ViewID : -1;
+        var presserId = presser.photonView ? presser.photonView.ViewID : -1;
         Plugin.Log.LogInfo($"Don't Touch Me pressed ({presses}): {outcome}.");
 
         if (SemiFunc.IsMultiplayer() && view)
         {
-            view.RPC(nameof(PressRPC), RpcTarget.All, (int)outcome, witness, points);
+            view.RPC(nameof(PressRPC), RpcTarget.All, (int)outcome, presserId, points);
         }
         else
         {
-            PressRPC((int)outcome, witness, points);
+            PressRPC((int)outcome, presserId, points);
         }
     }
 
