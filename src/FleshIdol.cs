@@ -244,7 +244,7 @@ internal class FleshIdol : MonoBehaviour
         // Timed from when this client received the RPC, so each client keeps its own clock.
         // Healing runs from just after 20 s up to 90 s.
         var age = Time.time - prayerStart;
-        if (age <= Dies || age > Ends) return;
+        if (age <= Blesses || age > Ends) return;
 
         healOwed += Plugin.IdolHealPerSecond.Value * Time.deltaTime;
         if (healOwed >= 1f && me.playerHealth)
