@@ -262,10 +262,10 @@ internal class FleshIdol : MonoBehaviour
     private void HoldUp()
     {
         if (!grab || !grab.grabbed) return;
-        var pa = grab.playerGrabbing;
-        for (int i = 0; i < pa.Count; i++)
+        var grabbers = grab.playerGrabbing;
+        for (int i = 0; i < grabbers.Count; i++)
         {
-            var g = pa[i];
+            var g = grabbers[i];
             if (!g || !g.playerAvatar || !g.playerAvatar.localCamera) continue;
             var cam = g.playerAvatar.localCamera.GetOverrideTransform();
             // A camera pointing nearly straight down would make the division below blow up, so it
