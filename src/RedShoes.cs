@@ -629,9 +629,9 @@ internal class RedShoes : MonoBehaviour
 
         // The wearer's own foot meshes on that side, taken from the first cosmetic slot
         // that has any; they give the size the shoe is scaled to.
-        bool left = type == SemiFunc.CosmeticType.SHOES_RIGHT;
+        bool right = type == SemiFunc.CosmeticType.SHOES_RIGHT;
         // Slots are tried in this order; the first that yields any renderers is used alone.
-        SemiFunc.CosmeticType[] slots = left
+        SemiFunc.CosmeticType[] slots = right
             ? new[] { SemiFunc.CosmeticType.SHOES_RIGHT, SemiFunc.CosmeticType.BARE_RIGHT, SemiFunc.CosmeticType.RUNNING_SHOE_R }
             : new[] { SemiFunc.CosmeticType.SHOES_LEFT, SemiFunc.CosmeticType.BARE_LEFT, SemiFunc.CosmeticType.RUNNING_SHOE_L };
         List<Renderer> shoeOf = new List<Renderer>();
@@ -667,7 +667,7 @@ internal class RedShoes : MonoBehaviour
                 string n = r.name.ToLowerInvariant();
                 if (n.Contains("leg"))
                 {
-                    bool onIt = left ? n.Contains("right") || n.EndsWith(" r") || n.EndsWith("_r") || n.EndsWith(".r") : n.Contains("left") || n.EndsWith(" l") || n.EndsWith("_l") || n.EndsWith(".l");
+                    bool onIt = right ? n.Contains("right") || n.EndsWith(" r") || n.EndsWith("_r") || n.EndsWith(".r") : n.Contains("left") || n.EndsWith(" l") || n.EndsWith("_l") || n.EndsWith(".l");
                     if (onIt)
                     {
                         shoeOf.Add(r);
@@ -745,9 +745,9 @@ internal class RedShoes : MonoBehaviour
         // forward shift.
         if (shoeOf.Count == 0 || Mathf.Abs(tuckedOut) > 0.2f || Mathf.Abs(forwardOfPlayer) > 0.2f)
         {
-            // For SHOES_RIGHT (where left is true), this is 0.07 m toward +across. across is up ×
+            // For SHOES_RIGHT (where right is true), this is 0.07 m toward +across. across is up ×
             // facing, which points to the body's right; SHOES_LEFT gets -0.07 m.
-            tuckedOut = 0.07f * (left ? 1f : -1f);
+            tuckedOut = 0.07f * (right ? 1f : -1f);
             forwardOfPlayer = 0f;
         }
 
