@@ -712,11 +712,11 @@ internal class RedShoes : MonoBehaviour
                     // visited.
                     Vector3 world = r.transform.TransformPoint(new Vector3(i % 2 == 0 ? b.min.x : b.max.x, (i / 2) % 2 == 0 ? b.min.y : b.max.y, i / 4 == 0 ? b.min.z : b.max.z));
                     float ahead = Vector3.Dot(world, body);
-                    float side2 = Vector3.Dot(world, across);
+                    float sideways = Vector3.Dot(world, across);
                     aheadMin = Mathf.Min(aheadMin, ahead);
                     aheadMax = Mathf.Max(aheadMax, ahead);
-                    acrossMin = Mathf.Min(acrossMin, side2);
-                    acrossMax = Mathf.Max(acrossMax, side2);
+                    acrossMin = Mathf.Min(acrossMin, sideways);
+                    acrossMax = Mathf.Max(acrossMax, sideways);
                     lowY = Mathf.Min(lowY, world.y);
                     sum += world;
                     points++;
