@@ -194,7 +194,7 @@ internal class RedShoes : MonoBehaviour
     // and taking it off are run by everyone.
     private void Send(string rpc, params object[] args)
     {
-        // Any name other than these three and WearRPC falls through to TakeOffRPC in single
+        // Any name other than WearRPC, PutOnRPC and SeenRPC falls through to TakeOffRPC in single
         // player, so a new RPC must be added to the chain before the final else.
         bool toHost = rpc == "SeenRPC" || rpc == "PutOnRPC";
         if (GameManager.Multiplayer() && view)
