@@ -316,9 +316,9 @@ internal class WeCanChangeAnything : MonoBehaviour
             // The local player's controller has its own colliders, and these are added as well.
             if (p.isLocal && PlayerController.instance)
                 theirs.AddRange(PlayerController.instance.GetComponentsInChildren<Collider>(true));
-            foreach (var mine1 in mine)
-                foreach (var theirs1 in theirs)
-                    if (mine1 && theirs1) Physics.IgnoreCollision(mine1, theirs1, on);
+            foreach (var own in mine)
+                foreach (var other in theirs)
+                    if (own && other) Physics.IgnoreCollision(own, other, on);
         }
 
         /// <summary>Holds the body still on the floor inside.</summary>
