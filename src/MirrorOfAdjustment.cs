@@ -123,7 +123,7 @@ namespace LobCorpItems
             if (again) total = Mathf.Max(0, total - Plugin.MirrorRepeatLoss.Value); // a repeat visit loses some
 
             // distribute: random upgrades get a few points each until the budget is spent
-            int[] delta = new int[Kinds.Length];
+            int[] after = new int[Kinds.Length];
             var open = new List<int>();
             for (int i = 0; i < Kinds.Length; i++) open.Add(i);
 
@@ -133,15 +133,15 @@ namespace LobCorpItems
             {
                 int i = open[UnityEngine.Random.Range(0, open.Count)];
                 int give = UnityEngine.Random.Range(1, Mathf.Min(chunk, budget) + 1);
-                if (Kinds[i].cap > 0) give = Mathf.Min(give, Kinds[i].cap - delta[i]);
-                delta[i] += give;
+                if (Kinds[i].cap > 0) give = Mathf.Min(give, Kinds[i].cap - after[i]);
+                after[i] += give;
                 budget -= give;
-                if (Kinds[i].cap > 0 && delta[i] >= Kinds[i].cap) open.Remove(i);
+                if (Kinds[i].cap > 0 && after[i] >= Kinds[i].cap) open.Remove(i);
             }
 
             // sent as changes against the current counts, not as absolute values
             int[] net = new int[Kinds.Length];
-            for (int i = 0; i < Kinds.Length; i++) net[i] = delta[i] - before[i];
+            for (int i = 0; i < Kinds.Length; i++) net[i] = after[i] - before[i];
 
             if (SemiFunc.IsMultiplayer() && this.view)
                 this.view.RPC("AdjustRPC", RpcTarget.All, who, id, net, before, again);
