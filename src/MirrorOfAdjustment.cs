@@ -117,7 +117,7 @@ namespace LobCorpItems
             int total = 0;
             for (int i = 0; i < Kinds.Length; i++)
             {
-                before[i] = (Kinds[i].count(stats)).GetValueOrDefault(id, 0);
+                before[i] = Kinds[i].count(stats).GetValueOrDefault(id, 0);
                 total += before[i];
             }
             if (again) total = Mathf.Max(0, total - Plugin.MirrorRepeatLoss.Value); // a repeat visit loses some
@@ -204,7 +204,7 @@ namespace LobCorpItems
         // A client-side effect: a soft pale pop with a ring of drifting sparkles.
         private static void Shimmer(Vector3 at)
         {
-            var go = new GameObject("Mirror of Adjustment Shimmer") { };
+            var go = new GameObject("Mirror of Adjustment Shimmer");
             go.transform.position = at;
 
             ParticleSystem ps = go.AddComponent<ParticleSystem>();
