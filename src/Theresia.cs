@@ -30,7 +30,7 @@ internal class Theresia : MonoBehaviour
         internal static void BuildAndRegister()
         {
             var go = Loot.CloneValuable(Loot.Small, LootName, out var mat, out var box);
-            Loot.LookLike(go, "Valuables/02 Small/Valuable Museum Car", ref mat);
+            Loot.LookLike(go, Loot.SolidSmall, ref mat);
             Loot.Feel(go, "Light", "Strong");
 
             var model = new GameObject("Theresia Model") { layer = go.layer };
