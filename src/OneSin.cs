@@ -18,7 +18,7 @@ namespace LobCorpItems
         private PhysGrabObject grab;
         private Collider[] mine;
         private float bobPhase;
-        private float kneeling;
+        private float kneltFor;
 
         internal static void BuildAndRegister()
         {
@@ -166,11 +166,11 @@ namespace LobCorpItems
             Camera lens = CameraUtils.Instance ? CameraUtils.Instance.MainCamera : Camera.main;
             bool kneeling = me && ctrl && lens && !me.isDisabled && !me.isTumbling
                 && ctrl.Crouching && lens.transform.forward.y < -0.6f && this.Near(me.transform.position);
-            if (!kneeling) { this.kneeling = 0f; return; }
+            if (!kneeling) { this.kneltFor = 0f; return; }
 
-            this.kneeling += Time.deltaTime;
-            if (this.kneeling < Plugin.OneSinKneelSeconds.Value) return;
-            this.kneeling = 0f;
+            this.kneltFor += Time.deltaTime;
+            if (this.kneltFor < Plugin.OneSinKneelSeconds.Value) return;
+            this.kneltFor = 0f;
 
             if (me.playerHealth) me.playerHealth.Heal(Plugin.OneSinHeal.Value, true);
             ctrl.EnergyCurrent = ctrl.EnergyStart;
