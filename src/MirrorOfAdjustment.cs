@@ -45,14 +45,14 @@ namespace LobCorpItems
 
         internal static void BuildAndRegister()
         {
-            Material flake;
-            GameObject shell = Loot.CloneValuable(Loot.Big, LootName, out flake, out BoxCollider hitbox);
+            Material baseMat;
+            GameObject shell = Loot.CloneValuable(Loot.Big, LootName, out baseMat, out BoxCollider hitbox);
             Loot.Mass(shell, 3f); // a hand-held mirror, not a boulder
 
             GameObject model = new GameObject("Mirror Model") { layer = shell.layer };
             model.transform.SetParent(shell.transform, false);
             model.AddComponent<MeshFilter>().sharedMesh = Assets.LoadMesh(Mesh);
-            model.AddComponent<MeshRenderer>().sharedMaterial = Assets.MakeMaterial(flake, DisplayName, Assets.LoadTexture("mirror_albedo"), 0.6f);
+            model.AddComponent<MeshRenderer>().sharedMaterial = Assets.MakeMaterial(baseMat, DisplayName, Assets.LoadTexture("mirror_albedo"), 0.6f);
 
             Loot.FitBox(hitbox, new Bounds(new Vector3(0f, 0.85f, -0.22f), new Vector3(0.96f, 1.69f, 0.45f)));
             Loot.AddBox(hitbox, new Bounds(new Vector3(0f, 0.42f, 0.2f), new Vector3(0.6f, 0.84f, 0.45f)));

@@ -22,15 +22,15 @@ namespace LobCorpItems
 
         internal static void BuildAndRegister()
         {
-            Material husk;
-            GameObject shell = Loot.CloneValuable(Loot.Big, LootName, out husk, out BoxCollider hitbox);
+            Material baseMat;
+            GameObject shell = Loot.CloneValuable(Loot.Big, LootName, out baseMat, out BoxCollider hitbox);
             Loot.Feel(shell, "Medium", "Strong");
 
             GameObject model = new GameObject("One Sin Model") { layer = shell.layer };
             model.transform.SetParent(shell.transform, false);
             model.transform.localScale = Vector3.one * Size;
             model.AddComponent<MeshFilter>().sharedMesh = Assets.LoadMesh(Mesh);
-            model.AddComponent<MeshRenderer>().sharedMaterial = Assets.MakeMaterial(husk, "One Sin", Assets.LoadPalette("onesin_albedo"), 0f);
+            model.AddComponent<MeshRenderer>().sharedMaterial = Assets.MakeMaterial(baseMat, "One Sin", Assets.LoadPalette("onesin_albedo"), 0f);
 
             // Fresnel tint off: the figure reads as its own flat paint.
             Material figureMaterial = model.GetComponent<MeshRenderer>().sharedMaterial;
