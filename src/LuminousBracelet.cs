@@ -242,12 +242,12 @@ internal class LuminousBracelet : MonoBehaviour
             // Using the item puts it on whoever toggled it.
             if (IsHost && toggle && toggle.toggleState)
             {
-                PlayerAvatar was = SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID);
+                PlayerAvatar user = SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID);
                 // Resetting the toggle makes one use trigger one wear attempt. Putting it on only
                 // happens during a level.
                 toggle.ToggleItem(false);
-                if (was && !was.isDisabled && was.photonView && SemiFunc.RunIsLevel())
-                    Send(nameof(WearRPC), was.photonView.ViewID);
+                if (user && !user.isDisabled && user.photonView && SemiFunc.RunIsLevel())
+                    Send(nameof(WearRPC), user.photonView.ViewID);
             }
             return;
         }
