@@ -156,9 +156,9 @@ internal class Theresia : MonoBehaviour
             if (music.clip && music.clip.name == name) return;
             var clip = Assets.LoadSound(name);
             // Keep the same relative position in the song.
-            var mix = music.clip ? music.time / music.clip.length : 0f;
+            var progress = music.clip ? music.time / music.clip.length : 0f;
             music.clip = clip;
-            music.time = Mathf.Clamp(mix * clip.length, 0f, clip.length - 0.05f);
+            music.time = Mathf.Clamp(progress * clip.length, 0f, clip.length - 0.05f);
             // Assigning a clip stops playback, so it is restarted only while playing.
             if (playing) music.Play();
         }
