@@ -271,11 +271,9 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
-            Live.RemoveAll(o => o.destroyed);
-            return Live.OfType<T>().ToArray();
+            Object.Live.RemoveAll(o => o.destroyed);
+            return Object.Live.OfType<T>().ToArray();
         }
-
-        static List<Object> Live => Object.Live;
     }
 
     public class Transform : Component
