@@ -69,7 +69,7 @@ public static class Host
                 return null;
             case "spawn":
             {
-                bool far = word.Length > 2 && float.TryParse(word[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float metres);
+                bool far = word.Length > 2 && float.TryParse(word[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
                 string name = far ? string.Join(" ", word.Skip(1).SkipLast(1)) : rest;
                 PrefabRef found = NetworkPrefabs.Registered.Values.FirstOrDefault(r => Named(r.Prefab.name, name));
                 if (found == null) return "Nothing registered is called " + name + ".";
