@@ -41,7 +41,7 @@ namespace LobCorpItems {
 
 		internal static void BuildAndRegister() {
 			var root = Loot.CloneValuable(Loot.Small, LootName, out var defaultMat, out var box);
-			Loot.LookLike(root, "Valuables/02 Small/Valuable Museum Car", ref defaultMat);
+			Loot.LookLike(root, Loot.SolidSmall, ref defaultMat);
 			Loot.Feel(root, "Light", "Strong");
 			faceMats = new Material[Faces.Length];
 			for (int i = 0; i < Faces.Length; ++i) {
