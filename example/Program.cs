@@ -130,8 +130,7 @@ public static class Host
     }
 
     static string Plain(string name) => name.Replace("(Clone)", "");
-    static bool Named(string name, string wanted) => Plain(name).Equals(wanted, StringComparison.OrdinalIgnoreCase)
-        || Plain(name).IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0;
+    static bool Named(string name, string wanted) => Plain(name).IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0;
 
     static PhysGrabObject[] Things() => Object.FindObjectsByType<PhysGrabObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
         .Where(g => !g.GetComponent<PlayerDeathHead>()).ToArray();
