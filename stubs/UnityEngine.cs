@@ -767,8 +767,6 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
         public float sqrMagnitude => x * x + y * y;
-
-
     }
 
     [Serializable]
@@ -1121,8 +1119,6 @@ namespace UnityEngine
                 return new Vector3((float)(r * Math.Cos(phi)), (float)(r * Math.Sin(phi)), (float)z);
             }
         }
-
-
     }
 
     [Serializable]
@@ -1756,7 +1752,7 @@ namespace UnityEngine
             angularVelocity += spin * dt;
             spin = Vector3.zero;
             Vector3 from = position, move = linearVelocity * dt;
-            if (move.y < 0f && Physics.Ground(this, from + Vector3.up * 0.5f, -move.y + 0.5f, out float floor))
+            if (move.y < 0f && Physics.Ground(from + Vector3.up * 0.5f, -move.y + 0.5f, out float floor))
             {
                 move.y = floor - from.y;
                 linearVelocity = Vector3.zero;
@@ -1801,7 +1797,7 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
 
         // The top of the nearest collider without a rigidbody below a point, within a distance.
-        internal static bool Ground(Rigidbody body, Vector3 from, float distance, out float y)
+        internal static bool Ground(Vector3 from, float distance, out float y)
         {
             y = 0f;
             var hits = RaycastAll(from, Vector3.down, distance, ~0, QueryTriggerInteraction.Ignore)
